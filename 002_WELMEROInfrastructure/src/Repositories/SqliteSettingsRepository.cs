@@ -21,6 +21,14 @@ public sealed class SqliteSettingsRepository : ISettingsRepository
     private const string WindowKey = "window.preferences.v1";
     private const string LibraryViewKey = "library.view.v1";
 
+    /// <summary>
+    /// Named floating-point literals let the NaN of "no saved placement" be written and read back.
+    /// </summary>
+    private static readonly JsonSerializerOptions JsonOptions = new()
+    {
+        NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals
+    };
+
     public SqliteSettingsRepository(SqliteConnectionFactory connectionFactory)
     {
         _connectionFactory = connectionFactory;
@@ -63,7 +71,7 @@ public sealed class SqliteSettingsRepository : ISettingsRepository
         // rather than failing the load; other exception types still propagate.
         try
         {
-            var value = JsonSerializer.Deserialize<T>(json);
+            var value = JsonSerializer.Deserialize<T>(json, JsonOptions);
             // A stored literal "null" deserializes to null for reference types, so the fallback is
             // used here too.
             return Task.FromResult(value ?? fallback);
@@ -90,7 +98,7 @@ public sealed class SqliteSettingsRepository : ISettingsRepository
             ON CONFLICT(key) DO UPDATE SET value = excluded.value, updated_at = excluded.updated_at;
             """;
         command.Parameters.AddWithValue("$key", key);
-        command.Parameters.AddWithValue("$value", JsonSerializer.Serialize(value));
+        command.Parameters.AddWithValue("$value", JsonSerializer.Serialize(value, JsonOptions));
         // Round-trip "O" format in UTC with invariant culture gives a fixed-width, sortable
         // timestamp independent of the machine locale.
         command.Parameters.AddWithValue("$updated", System.DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture));
