@@ -1,5 +1,6 @@
 using Microsoft.Data.Sqlite;
 using WELMERO.Core.Services;
+using WELMERO.Infrastructure.Files;
 using WELMERO.Infrastructure.Repositories;
 using WELMERO.Infrastructure.Storage;
 using WELMERO.Stubs;
@@ -20,16 +21,21 @@ public sealed class TestLibrary : IDisposable
         TextBoxes = new TextBoxService(TextBoxRepository, Clipboard);
         Categories = new CategoryService(TextBoxRepository);
         Folders = new FolderService(new SqliteFolderRepository(connectionFactory));
+        BulkImport = new BulkImportService(new CsvBulkImportFileService(), TextBoxRepository);
+        Backups = new LibraryBackupService(TextBoxRepository, new JsonLibraryBackupFileService(SafetyBackupDirectory));
     }
 
     public string DataDirectory { get; } = Path.Combine(Path.GetTempPath(), "welmero-tests", Guid.NewGuid().ToString("N"));
     public string AssetsDirectory => Path.Combine(DataDirectory, "assets");
+    public string SafetyBackupDirectory => Path.Combine(DataDirectory, "backups");
     public SqliteTextBoxRepository TextBoxRepository { get; }
     public SqliteSettingsRepository Settings { get; }
     public MemoryClipboardService Clipboard { get; } = new();
     public TextBoxService TextBoxes { get; }
     public CategoryService Categories { get; }
     public FolderService Folders { get; }
+    public BulkImportService BulkImport { get; }
+    public LibraryBackupService Backups { get; }
 
     public static async Task<TestLibrary> CreateAsync()
     {
