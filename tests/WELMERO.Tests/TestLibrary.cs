@@ -14,11 +14,10 @@ public sealed class TestLibrary : IDisposable
 {
     private TestLibrary()
     {
-        Directory.CreateDirectory(DataDirectory);
         var connectionFactory = new SqliteConnectionFactory(Path.Combine(DataDirectory, "library.db"));
         TextBoxRepository = new SqliteTextBoxRepository(connectionFactory, AssetsDirectory);
         Settings = new SqliteSettingsRepository(connectionFactory);
-        TextBoxes = new TextBoxService(TextBoxRepository, Clipboard);
+        TextBoxes = new TextBoxService(TextBoxRepository, new MemoryClipboardService());
         Categories = new CategoryService(TextBoxRepository);
         Folders = new FolderService(new SqliteFolderRepository(connectionFactory));
         BulkImport = new BulkImportService(new CsvBulkImportFileService(), TextBoxRepository);
@@ -30,7 +29,6 @@ public sealed class TestLibrary : IDisposable
     public string SafetyBackupDirectory => Path.Combine(DataDirectory, "backups");
     public SqliteTextBoxRepository TextBoxRepository { get; }
     public SqliteSettingsRepository Settings { get; }
-    public MemoryClipboardService Clipboard { get; } = new();
     public TextBoxService TextBoxes { get; }
     public CategoryService Categories { get; }
     public FolderService Folders { get; }
