@@ -117,6 +117,11 @@ public sealed class LibraryBackupServiceTests
 
         await Assert.ThrowsAsync<InvalidDataException>(() => library.Backups.RestoreAsync(SmallBackup(2, DateTimeOffset.UtcNow, Guid.NewGuid())));
         await Assert.ThrowsAsync<InvalidDataException>(() => library.Backups.RestoreAsync(SmallBackup(3, DateTimeOffset.UtcNow)));
+        var date = DateTimeOffset.UtcNow;
+        var root = new LibraryFolderSnapshot(Guid.NewGuid(), "Raíz", null, date, date, true, null, null, null);
+        var child = root with { Id = Guid.NewGuid(), Name = "Hija", ParentFolderId = root.Id };
+        var grandchild = child with { Id = Guid.NewGuid(), Name = "Nieta", ParentFolderId = child.Id };
+        await Assert.ThrowsAsync<InvalidDataException>(() => library.Backups.RestoreAsync(new LibraryBackup(2, date, [], [], [grandchild, child, root])));
 
         Assert.Equal(["Actual"], await library.TitlesAsync());
         Assert.False(Directory.Exists(library.SafetyBackupDirectory));
