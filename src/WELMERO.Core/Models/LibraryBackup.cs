@@ -1,6 +1,6 @@
 namespace WELMERO.Core.Models;
 
-/// <summary>Snapshot della libreria per backup/restore.</summary>
+/// <summary>Library snapshot for backup and restore.</summary>
 public sealed record LibraryBackup(
     int SchemaVersion,
     DateTimeOffset ExportedAtUtc,
