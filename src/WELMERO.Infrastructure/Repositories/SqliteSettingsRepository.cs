@@ -101,7 +101,7 @@ public sealed class SqliteSettingsRepository : ISettingsRepository
         command.Parameters.AddWithValue("$value", JsonSerializer.Serialize(value, JsonOptions));
         // Round-trip "O" format in UTC with invariant culture gives a fixed-width, sortable
         // timestamp independent of the machine locale.
-        command.Parameters.AddWithValue("$updated", System.DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture));
+        command.Parameters.AddWithValue("$updated", DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture));
         command.ExecuteNonQuery();
 
         return Task.CompletedTask;

@@ -1,4 +1,3 @@
-using System.Data.Common;
 using System.Globalization;
 using WELMERO.Core.Abstractions;
 using WELMERO.Core.Models;
